@@ -446,10 +446,10 @@ public partial class MainWindow
     private async void MenuItem_OnClick(object sender, RoutedEventArgs e)
     {
         await ChangeMeAfter(false, 2);
+        // Closes every window except index 0, before the token window joins them.
+        CloseAllWindows();
         var tokenWindow = new TokenWindow();
         tokenWindow.Show();
-        // Closes every window except index 0.
-        CloseAllWindows();
     }
     
     #endregion
