@@ -228,6 +228,7 @@ public partial class MainWindow
         StudentChoose.Clear();
         SendTos.Clear();
         SendToSections.Clear();
+        observerWIds.Clear();
         var selectCourse =
             Convert.ToUInt64(SelectedCourse.Last());
         
