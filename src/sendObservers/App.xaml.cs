@@ -10,6 +10,12 @@ namespace sendObservers
     /// </summary>
     public static class App
     {
+        [STAThread]
+        public static void Main()
+        {
+            new Application().Run(new MainWindow());
+        }
+
         public static String AppConfig_GetKeyValue(String strAppSettingKeyName)
         {
             // just pass in the AppSetting key name.. i.e. "BackColor"

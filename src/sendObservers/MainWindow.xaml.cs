@@ -27,10 +27,10 @@ public partial class MainWindow
         Filtered = new();
 
     /// <summary>
-    /// Each window instance builds its own Api from the static token.
+    /// Each window instance builds its own Api from the static token and the configured address.
     /// </summary>
     public Api
-        api = new(token, "https://lms.example/api/v1/");
+        api = new(token, App.AppConfig_GetKeyValue("baseUrl"));
 
     public static List<ulong>
         SelectedSection = new();
