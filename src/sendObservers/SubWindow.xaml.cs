@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using UVACanvasAccess.ApiParts;
 
 namespace sendObservers
 {
@@ -41,6 +42,11 @@ namespace sendObservers
     /// </summary>
     public partial class SubWindow : Window
     {
+        public Api api = new Api(MainWindow.token, App.AppConfig_GetKeyValue("baseUrl"));
+
+        // The ids of the recipients that PrintOut lists, which ActuallySend sends to.
+        private List<ulong> recipientIds = new List<ulong>();
+
         public SubWindow()
         {
             InitializeComponent();
@@ -98,6 +104,7 @@ namespace sendObservers
             {
                 ThisInclude.Text = "";
                 ThisInclude.Text = "Name of parent - Student ID " + "\r\n";
+                recipientIds = MainWindow.PairSendTos.Select(pair => pair.Id).ToList();
                 // Lists pairs only once the awaited call has returned, so the pairs are read after
                 // it.
                 foreach (PairSendTo pair in MainWindow.PairSendTos)
@@ -113,6 +120,7 @@ namespace sendObservers
                 {
                     ThisInclude.Text = "";
                     ThisInclude.Text = "Sending to |" + MainWindow.SendToSections.Count + "| people \r\n";
+                    recipientIds = MainWindow.SendToSections.Select(user => user.Id).ToList();
                     foreach (var SingleUser in MainWindow.SendToSections)
                     {
                         ThisInclude.Text += " ID:" + SingleUser.Id + ", Name:" + SingleUser.Name;
@@ -122,6 +130,7 @@ namespace sendObservers
                 {
                     ThisInclude.Text = "";
                     ThisInclude.Text = "Sending to |" + MainWindow.SendTos.Count + "| people \r\n";
+                    recipientIds = MainWindow.SendTos.Select(user => user.Id).ToList();
                     foreach (var SingleUser in MainWindow.SendTos)
                     {
                         // Names are appended with no separator or line break between them.
@@ -141,8 +150,19 @@ namespace sendObservers
             }
         }
         
-        private void ActuallySend(object sender, RoutedEventArgs e)
+        private async void ActuallySend(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                await api.CreateConversation(recipientIds, MainWindow.SubjectText, MainWindow.BodyText,
+                    MainWindow.FileUploadId != 0 ? new[] {MainWindow.FileUploadId} : new ulong[0]);
+                SendButton.Content = "Message sent";
+            }
+            catch (Exception err)
+            {
+                ThisBody.Text = "ERROR: " + err.Message;
+                ThisBody.Foreground = Brushes.Red;
+            }
         }
     }
 }

@@ -1,6 +1,6 @@
 // A plain stand-in for a Canvas LMS server, so that sendObservers can be tried without one. It
 // answers, under /api/v1/, the Canvas REST calls that stubs/UVACanvasAccess makes, from canvas.json
-// beside it; uploaded files are kept in memory only.
+// beside it; uploaded files and sent messages are kept in memory only.
 
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -11,10 +11,11 @@ var data = JsonSerializer.Deserialize<Data>(File.ReadAllText(Path.Combine(AppCon
 var users = data.Users.ToDictionary(user => user.Id);
 var uploads = new ConcurrentDictionary<ulong, StoredFile>();
 var files = new ConcurrentDictionary<ulong, StoredFile>();
+var messages = new ConcurrentQueue<Message>();
 long lastId = 1000;
 
 var builder = WebApplication.CreateBuilder(args);
-// Keeps the console to the start-up lines.
+// Keeps the console to the start-up lines and the messages sent.
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
 var app = builder.Build();
@@ -61,7 +62,28 @@ app.MapPost("/files/{id}/upload", async (ulong id, HttpContext http) =>
     return Results.Json(new {id, display_name = pending.Name, size = content.Length});
 });
 
+api.MapPost("/conversations", async (HttpContext http) =>
+{
+    var form = await http.Request.ReadFormAsync();
+    var recipients = Ids(form["recipients[]"]).Distinct().ToList();
+    var attachments = Ids(form["attachment_ids[]"]).ToList();
+    if (recipients.Count == 0 || !recipients.All(users.ContainsKey))
+        return Error(400, "Invalid recipients.");
+    if (!attachments.All(files.ContainsKey))
+        return Error(400, "Unknown attachment.");
+    var message = new Message(recipients, form["subject"], form["body"], attachments);
+    messages.Enqueue(message);
+    Console.WriteLine($"Message to {string.Join(", ", recipients.Select(id => $"{users[id].Name} ({id})"))}: " +
+                      $"\"{message.Subject}\", attachments: {(attachments.Count == 0 ? "none" : string.Join(", ", attachments.Select(id => $"{files[id].Name} ({id})")))}");
+    // No group conversation: each recipient gets a conversation of their own.
+    return Results.Json(recipients.Select(_ => new {id = Interlocked.Increment(ref lastId), subject = message.Subject}));
+});
+
 app.Run(app.Configuration["urls"] ?? "http://localhost:5080");
+
+// A value that is no number reads as id 0, which no user or file has.
+IEnumerable<ulong> Ids(StringValues values) =>
+    values.Select(value => ulong.TryParse(value, out var id) ? id : 0);
 
 IEnumerable<Enrollment> Enrollments(HttpContext http, Func<Enrollment, bool> belongs)
 {
@@ -100,3 +122,4 @@ record Enrollment(ulong Id, ulong CourseId, ulong CourseSectionId, ulong UserId,
 record Data(string Token, ulong UserId, List<User> Users, List<Course> Courses, List<Section> Sections,
     List<Enrollment> Enrollments);
 record StoredFile(string Name, string Folder, byte[] Content);
+record Message(List<ulong> RecipientIds, string Subject, string Body, List<ulong> AttachmentIds);

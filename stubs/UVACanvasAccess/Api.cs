@@ -97,6 +97,20 @@ namespace UVACanvasAccess.ApiParts
             return JsonConvert.DeserializeObject<CanvasFile>(await Read(uploaded), JsonSettings);
         }
 
+        /// <summary>
+        /// Sends one message; as no group conversation is asked for, each recipient gets a private
+        /// conversation.
+        /// </summary>
+        public async Task CreateConversation(IEnumerable<ulong> recipientIds, string subject, string body,
+            IEnumerable<ulong> attachmentIds)
+        {
+            var form = recipientIds.Select(id => Field("recipients[]", id.ToString()))
+                .Concat(attachmentIds.Select(id => Field("attachment_ids[]", id.ToString())))
+                .Append(Field("subject", subject))
+                .Append(Field("body", body));
+            await Read(await Send(HttpMethod.Post, "conversations", new FormUrlEncodedContent(form)));
+        }
+
         private async IAsyncEnumerable<T> Stream<T>(string url)
         {
             for (var next = url; next != null;)
@@ -145,5 +159,8 @@ namespace UVACanvasAccess.ApiParts
             string.Join("&", types.Select(type => $"type[]={type}")
                 .Concat(states.Select(state => $"state[]={state.ToString().ToLowerInvariant()}"))
                 .Concat(includes == null ? new string[0] : new[] {$"include[]={includes.ToString().ToLowerInvariant()}"}));
+
+        private static KeyValuePair<string, string> Field(string key, string value) =>
+            new KeyValuePair<string, string>(key, value);
     }
 }
