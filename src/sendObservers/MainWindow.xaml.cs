@@ -97,33 +97,40 @@ public partial class MainWindow
             ErrorHandle.Content = e.Message;
             return;
         }
-        var self = await api.GetUser();
-        var enrollments = api.StreamUserEnrollments(
-            self.Id,
-            new[] {Api.CourseEnrollmentRoleTypes.TeacherEnrollment},
-            new[] {Api.CourseEnrollmentState.Active});
-
-        if (enrollments is not null)
+        try
         {
-            // Each teacher enrollment costs one course lookup plus one section stream.
-            await foreach (var course in enrollments)
+            var self = await api.GetUser();
+            var enrollments = api.StreamUserEnrollments(
+                self.Id,
+                new[] {Api.CourseEnrollmentRoleTypes.TeacherEnrollment},
+                new[] {Api.CourseEnrollmentState.Active});
+
+            if (enrollments is not null)
             {
-                var courseId = course.CourseId;
-                var courseNames = await api.GetCourse(courseId);
-                var sectionIdsNames = api.StreamCourseSections(courseId);
-                await foreach (var ids in sectionIdsNames)
+                // Each teacher enrollment costs one course lookup plus one section stream.
+                await foreach (var course in enrollments)
                 {
-                    var id = ids.Id;
-                    var name = ids.Name;
-                    sections.Add(new Sections {SectionId = id, SectionName = name, CourseId = courseId});
+                    var courseId = course.CourseId;
+                    var courseNames = await api.GetCourse(courseId);
+                    var sectionIdsNames = api.StreamCourseSections(courseId);
+                    await foreach (var ids in sectionIdsNames)
+                    {
+                        var id = ids.Id;
+                        var name = ids.Name;
+                        sections.Add(new Sections {SectionId = id, SectionName = name, CourseId = courseId});
+                    }
+                    var courseName = courseNames.Name;
+                    enrollmentAndCourse.Add(new Courses {CourseId = courseId, CourseName = courseName});
                 }
-                var courseName = courseNames.Name;
-                enrollmentAndCourse.Add(new Courses {CourseId = courseId, CourseName = courseName});
             }
+            // Sources are assigned only after every course and section has been streamed.
+            CourseListName.ItemsSource = enrollmentAndCourse;
+            SectionListNames.ItemsSource = sections;
         }
-        // Sources are assigned only after every course and section has been streamed.
-        CourseListName.ItemsSource = enrollmentAndCourse;
-        SectionListNames.ItemsSource = sections;
+        catch (Exception e)
+        {
+            ErrorHandle.Content = e.Message;
+        }
     }
     #endregion
 
@@ -190,20 +197,29 @@ public partial class MainWindow
 
     private async void WhoItBe_OnSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        switch (WhoItBe.SelectedIndex)
+        // A failed call, or a choice made before any course, shows its message instead of
+        // ending the program.
+        try
         {
-            case 0:
-                await AllParents();
-                break;
-            case 1:
-                await ParentStudent();
-                break;
-            case 2:
-                await ChooseYourPokeMom();
-                break;
-            default:
-                // A SelectedIndex of -1 also lands here and throws.
-                throw new ArgumentException("invalid selection", nameof(sender));
+            switch (WhoItBe.SelectedIndex)
+            {
+                case 0:
+                    await AllParents();
+                    break;
+                case 1:
+                    await ParentStudent();
+                    break;
+                case 2:
+                    await ChooseYourPokeMom();
+                    break;
+                default:
+                    // A SelectedIndex of -1 also lands here and throws.
+                    throw new ArgumentException("invalid selection", nameof(sender));
+            }
+        }
+        catch (Exception err)
+        {
+            ErrorHandle.Content = err.Message;
         }
     }
 
@@ -425,8 +441,15 @@ public partial class MainWindow
         if (file == null) return;
         // Only the first dropped file is shown and uploaded.
         FileAttach.Content = file[0];
-        var buffer = File.ReadAllBytes(file[0]);
-        FileUploadInfo(buffer, file);
+        try
+        {
+            var buffer = File.ReadAllBytes(file[0]);
+            FileUploadInfo(buffer, file);
+        }
+        catch (Exception err)
+        {
+            FileAttach.Content = "ERROR: " + err.Message;
+        }
     }
 
     #endregion
@@ -435,11 +458,18 @@ public partial class MainWindow
 
     private async void FileUploadInfo(byte[] fileToDo, string[] fileThing)
     {
-        // The file goes to the "/conversation attachments" folder of the user's personal files.
-        var makeCall = await api.UploadPersonalFile(fileToDo,fileThing[0], "/conversation attachments");
-        // Only the latest upload's id is kept. A second drop replaces the first.
-        FileUploadId = makeCall.Id;
-        FileAttach.Content = "UPLOADED";
+        try
+        {
+            // The file goes to the "/conversation attachments" folder of the user's personal files.
+            var makeCall = await api.UploadPersonalFile(fileToDo,fileThing[0], "/conversation attachments");
+            // Only the latest upload's id is kept. A second drop replaces the first.
+            FileUploadId = makeCall.Id;
+            FileAttach.Content = "UPLOADED";
+        }
+        catch (Exception err)
+        {
+            FileAttach.Content = "ERROR: " + err.Message;
+        }
     }
     #endregion
     #region MenuItem_OnClick

@@ -44,7 +44,7 @@ namespace sendObservers
                 // error.
                 this.Close();
             }
-            catch (ConfigurationErrorsException)
+            catch (Exception)
             {
                 ErrorMess.Content = "Error writing app settings, try again";
             }
