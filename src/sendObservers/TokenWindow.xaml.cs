@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml;
