@@ -83,9 +83,6 @@ public partial class MainWindow
     /// </summary>
     private async void LoadCourses()
     {
-        var enrollmentAndCourse = EnrollmentAndCourses;
-        var sections = Sections;
-
         try
         {
             // The first GetUser call checks the token. On failure the message is shown and no
@@ -108,24 +105,21 @@ public partial class MainWindow
             if (enrollments is not null)
             {
                 // Each teacher enrollment costs one course lookup plus one section stream.
-                await foreach (var course in enrollments)
+                await foreach (var enrollment in enrollments)
                 {
-                    var courseId = course.CourseId;
-                    var courseNames = await api.GetCourse(courseId);
-                    var sectionIdsNames = api.StreamCourseSections(courseId);
-                    await foreach (var ids in sectionIdsNames)
+                    var courseId = enrollment.CourseId;
+                    var course = await api.GetCourse(courseId);
+                    var courseSections = api.StreamCourseSections(courseId);
+                    await foreach (var section in courseSections)
                     {
-                        var id = ids.Id;
-                        var name = ids.Name;
-                        sections.Add(new Sections {SectionId = id, SectionName = name, CourseId = courseId});
+                        Sections.Add(new Sections {SectionId = section.Id, SectionName = section.Name, CourseId = courseId});
                     }
-                    var courseName = courseNames.Name;
-                    enrollmentAndCourse.Add(new Courses {CourseId = courseId, CourseName = courseName});
+                    EnrollmentAndCourses.Add(new Courses {CourseId = courseId, CourseName = course.Name});
                 }
             }
             // Sources are assigned only after every course and section has been streamed.
-            CourseListName.ItemsSource = enrollmentAndCourse;
-            SectionListNames.ItemsSource = sections;
+            CourseListName.ItemsSource = EnrollmentAndCourses;
+            SectionListNames.ItemsSource = Sections;
         }
         catch (Exception e)
         {
