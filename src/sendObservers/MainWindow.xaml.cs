@@ -156,7 +156,6 @@ public partial class MainWindow
         // Filtered is static and refilled in place, so the combo box keeps the same collection
         // instance.
         SectionListNames.DataContext = Filtered;
-        var filter = Filtered;
         Filtered.Clear();
         var selectedItem = CourseListName.SelectedItem;
         // SelectedCourse grows with every course pick. Only Last() is read as the current course.
@@ -167,10 +166,10 @@ public partial class MainWindow
             .Where(section => section.CourseId == Convert.ToUInt64(selectedValue));
         // Copies of the matching sections are added, so the full Sections list is left untouched.
         foreach (var section in filterByCourseId)
-            filter.Add(new Sections {
+            Filtered.Add(new Sections {
                 SectionId = section.SectionId, SectionName = section.SectionName, CourseId = section.CourseId
             });
-        SectionListNames.ItemsSource = filter;
+        SectionListNames.ItemsSource = Filtered;
     }
 
     #endregion
@@ -275,8 +274,6 @@ public partial class MainWindow
 
     private async Task ParentStudent()
     {
-        // sendTo is the same list object as SendTos, so clearing SendTos also empties sendTo.
-        var sendTo = SendTos;
         SendTos.Clear();
         SendToSections.Clear();
         var selectCourse =
@@ -291,9 +288,8 @@ public partial class MainWindow
         }, new[] {Api.CourseEnrollmentState.Active});
         var removeTeach =  listObservers.Where(x=>
             x.SisUserId  == null || (x.SisUserId.Contains("pG")));
-        var sendToList = removeTeach.ForEachAsync(k => sendTo.Add(new SendTo {Id = k.User.Id, Name = k.User.ShortName, SectionId=k?.CourseSectionId}));
-        await sendToList;
-        await listStudents.ForEachAsync(j => sendTo.Add(new SendTo {Id = j.User.Id, Name = j.User.ShortName, SectionId = j?.CourseSectionId}));
+        await removeTeach.ForEachAsync(k => SendTos.Add(new SendTo {Id = k.User.Id, Name = k.User.ShortName, SectionId=k?.CourseSectionId}));
+        await listStudents.ForEachAsync(j => SendTos.Add(new SendTo {Id = j.User.Id, Name = j.User.ShortName, SectionId = j?.CourseSectionId}));
 
         
         // SendToSections is filled only when a section is chosen. Without one, SendTos alone holds
@@ -302,7 +298,7 @@ public partial class MainWindow
         {
             // Matches on SectionId of the enrollment, so a person enrolled in several sections
             // appears once per matching enrollment.
-            var filterSendToSelection = sendTo.Where(n => n.SectionId == SelectedSection.Last());
+            var filterSendToSelection = SendTos.Where(n => n.SectionId == SelectedSection.Last());
             foreach (var thing in filterSendToSelection)
             {
                 SendToSections.Add(new SendTo {Id =  thing.Id, Name = thing.Name, SectionId = thing.SectionId});
@@ -317,17 +313,15 @@ public partial class MainWindow
 
     private async Task AllParents()
     {
-        var sendTo = SendTos;
         SendTos.Clear();
         SendToSections.Clear();
         var selectCourse =
             Convert.ToUInt64(SelectedCourse.Last());
         var removeTeach = ListObservers(selectCourse);
-        var sendToList = removeTeach.ForEachAsync(k => sendTo.Add(new SendTo {Id = k.User.Id, Name = k.User.ShortName, SectionId=k?.CourseSectionId}));
-        await sendToList;
+        await removeTeach.ForEachAsync(k => SendTos.Add(new SendTo {Id = k.User.Id, Name = k.User.ShortName, SectionId=k?.CourseSectionId}));
         if (SelectedSection.Any())
         {
-            var filterSendToSelection = sendTo.Where(n => n.SectionId == SelectedSection.Last());
+            var filterSendToSelection = SendTos.Where(n => n.SectionId == SelectedSection.Last());
             foreach (var thing in filterSendToSelection)
             {
                 SendToSections.Add(new SendTo {Id =  thing.Id, Name = thing.Name, SectionId = thing.SectionId});
