@@ -249,7 +249,7 @@ public partial class MainWindow
             {
                 Api.CourseEnrollmentRoleTypes.StudentEnrollment
             }, new[] {Api.CourseEnrollmentState.Active});
-            await listStudents.ForEachAsync(j => StudentChoose.Add(new SendTo {Id = j.User.Id, Name = j.User.ShortName, SectionId = j?.CourseSectionId}));
+            await listStudents.ForEachAsync(j => StudentChoose.Add(new SendTo {Id = j.User.Id, Name = j.User.ShortName, SectionId = j.CourseSectionId}));
             StudentList.ItemsSource = StudentChoose;
         }
         else
@@ -257,10 +257,10 @@ public partial class MainWindow
             if (SelectedSection != null)
             {
                 var listStudents = api.StreamSectionEnrollments( 
-                    Convert.ToUInt64( SelectedSection.Last()),
+                    SelectedSection.Last(),
                     new[] {Api.CourseEnrollmentRoleTypes.StudentEnrollment},
                     new[] {Api.CourseEnrollmentState.Active});
-                await listStudents.ForEachAsync(j => StudentChoose.Add(new SendTo {Id = j.User.Id, Name = j.User.ShortName, SectionId = j?.CourseSectionId}));
+                await listStudents.ForEachAsync(j => StudentChoose.Add(new SendTo {Id = j.User.Id, Name = j.User.ShortName, SectionId = j.CourseSectionId}));
             }
             StudentList.ItemsSource = StudentChoose;
         }
@@ -268,7 +268,7 @@ public partial class MainWindow
         // observerWIds holds observers with their linked student id (AssUId).
         // StudentList_OnSelectionChanged matches chosen students against it.
         var maPa = ListObservers(selectCourse);
-        await maPa.ForEachAsync(k => observerWIds.Add(new PairSendTo {Id = k.UserId, Name = k.User.ShortName, SectionId = k?.CourseSectionId,
+        await maPa.ForEachAsync(k => observerWIds.Add(new PairSendTo {Id = k.UserId, Name = k.User.ShortName, SectionId = k.CourseSectionId,
                 AssUId = k.AssociatedUserId}));
     }
 
@@ -288,8 +288,8 @@ public partial class MainWindow
         }, new[] {Api.CourseEnrollmentState.Active});
         var removeTeach =  listObservers.Where(x=>
             x.SisUserId  == null || (x.SisUserId.Contains("pG")));
-        await removeTeach.ForEachAsync(k => SendTos.Add(new SendTo {Id = k.User.Id, Name = k.User.ShortName, SectionId=k?.CourseSectionId}));
-        await listStudents.ForEachAsync(j => SendTos.Add(new SendTo {Id = j.User.Id, Name = j.User.ShortName, SectionId = j?.CourseSectionId}));
+        await removeTeach.ForEachAsync(k => SendTos.Add(new SendTo {Id = k.User.Id, Name = k.User.ShortName, SectionId=k.CourseSectionId}));
+        await listStudents.ForEachAsync(j => SendTos.Add(new SendTo {Id = j.User.Id, Name = j.User.ShortName, SectionId = j.CourseSectionId}));
 
         
         // SendToSections is filled only when a section is chosen. Without one, SendTos alone holds
@@ -318,7 +318,7 @@ public partial class MainWindow
         var selectCourse =
             Convert.ToUInt64(SelectedCourse.Last());
         var removeTeach = ListObservers(selectCourse);
-        await removeTeach.ForEachAsync(k => SendTos.Add(new SendTo {Id = k.User.Id, Name = k.User.ShortName, SectionId=k?.CourseSectionId}));
+        await removeTeach.ForEachAsync(k => SendTos.Add(new SendTo {Id = k.User.Id, Name = k.User.ShortName, SectionId=k.CourseSectionId}));
         if (SelectedSection.Any())
         {
             var filterSendToSelection = SendTos.Where(n => n.SectionId == SelectedSection.Last());
