@@ -102,7 +102,6 @@ namespace sendObservers
             //Who this email will be sent to
             if (MainWindow.SelectedStudents.Count >= 1)
             {
-                ThisInclude.Text = "";
                 ThisInclude.Text = "Name of parent - Student ID " + "\r\n";
                 recipientIds = MainWindow.PairSendTos.Select(pair => pair.Id).ToList();
                 // Lists pairs only once the awaited call has returned, so the pairs are read after
@@ -118,7 +117,6 @@ namespace sendObservers
                 // single-recipient list below is shown instead.
                 if (MainWindow.SendToSections.Count > 1)
                 {
-                    ThisInclude.Text = "";
                     ThisInclude.Text = "Sending to |" + MainWindow.SendToSections.Count + "| people \r\n";
                     recipientIds = MainWindow.SendToSections.Select(user => user.Id).ToList();
                     foreach (var SingleUser in MainWindow.SendToSections)
@@ -128,7 +126,6 @@ namespace sendObservers
                 }
                 if (MainWindow.SendTos.Count >= 1 && !(MainWindow.SendToSections.Count > 1 ))
                 {
-                    ThisInclude.Text = "";
                     ThisInclude.Text = "Sending to |" + MainWindow.SendTos.Count + "| people \r\n";
                     recipientIds = MainWindow.SendTos.Select(user => user.Id).ToList();
                     foreach (var SingleUser in MainWindow.SendTos)
