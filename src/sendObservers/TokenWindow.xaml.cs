@@ -30,9 +30,9 @@ namespace sendObservers
             {
                 XmlDocument xmlDoc = new XmlDocument();
         
-                string AssemblyProductName = AppDomain.CurrentDomain.BaseDirectory;
-                string EXEName = "sendObservers.exe.config";
-                string AssemblyConfigurationFile = AssemblyProductName + EXEName;
+                string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                string ConfigFileName = "sendObservers.exe.config";
+                string AssemblyConfigurationFile = BaseDirectory + ConfigFileName;
         
                 xmlDoc.Load(AssemblyConfigurationFile);
                 // Sets the value of the first add element under appSettings only, whatever its
