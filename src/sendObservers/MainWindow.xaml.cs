@@ -444,14 +444,14 @@ public partial class MainWindow
 
     #region FileUploadINFO
 
-    private async void FileUploadInfo(byte[] fileToDo, string[] fileThing)
+    private async void FileUploadInfo(byte[] fileBytes, string[] filePaths)
     {
         try
         {
             // The file goes to the "/conversation attachments" folder of the user's personal files.
-            var makeCall = await api.UploadPersonalFile(fileToDo,fileThing[0], "/conversation attachments");
+            var uploadedFile = await api.UploadPersonalFile(fileBytes,filePaths[0], "/conversation attachments");
             // Only the latest upload's id is kept. A second drop replaces the first.
-            FileUploadId = makeCall.Id;
+            FileUploadId = uploadedFile.Id;
             FileAttach.Content = "UPLOADED";
         }
         catch (Exception err)
