@@ -5,8 +5,9 @@ using System.Windows;
 namespace sendObservers
 {
     /// <summary>
-    /// Holds only a static settings lookup; reads go through ConfigurationManager, which caches the
-    /// file, so values written at runtime may not show until restart.
+    /// Starts the main window and holds a static settings lookup; reads go through
+    /// ConfigurationManager, which caches the file, so values written at runtime may not show until
+    /// restart.
     /// </summary>
     public static class App
     {
