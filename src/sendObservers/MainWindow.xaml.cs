@@ -299,9 +299,9 @@ public partial class MainWindow
             // Matches on SectionId of the enrollment, so a person enrolled in several sections
             // appears once per matching enrollment.
             var filterSendToSelection = SendTos.Where(n => n.SectionId == SelectedSection.Last());
-            foreach (var thing in filterSendToSelection)
+            foreach (var sendTo in filterSendToSelection)
             {
-                SendToSections.Add(new SendTo {Id =  thing.Id, Name = thing.Name, SectionId = thing.SectionId});
+                SendToSections.Add(new SendTo {Id =  sendTo.Id, Name = sendTo.Name, SectionId = sendTo.SectionId});
             }
 
             foreach (var sendToSection in SendToSections)
@@ -322,9 +322,9 @@ public partial class MainWindow
         if (SelectedSection.Any())
         {
             var filterSendToSelection = SendTos.Where(n => n.SectionId == SelectedSection.Last());
-            foreach (var thing in filterSendToSelection)
+            foreach (var sendTo in filterSendToSelection)
             {
-                SendToSections.Add(new SendTo {Id =  thing.Id, Name = thing.Name, SectionId = thing.SectionId});
+                SendToSections.Add(new SendTo {Id =  sendTo.Id, Name = sendTo.Name, SectionId = sendTo.SectionId});
             }
         }
     }
